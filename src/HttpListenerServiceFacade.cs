@@ -31,8 +31,8 @@ namespace Torritix.SupportAssist.Client.WebServiceLayer
         private readonly object _syncObject = new object();
 
         /// <summary>
-        /// Created by the first SetPortToListener and kept for the life of the instance; every
-        /// later call adds another prefix to this same listener.
+        /// Created by SetPortToListener when null; RestartHttpListener clears it, since a listener
+        /// whose Start failed has closed itself, so each restart gets a new one.
         /// </summary>
         private HttpListener _httpListener;
 
@@ -42,8 +42,7 @@ namespace Torritix.SupportAssist.Client.WebServiceLayer
         private IClientServiceHandler _restServiceHandler;
 
         /// <summary>
-        /// Only SwapPort reads or replaces this list; the parameter named servicePorts in Start and
-        /// SetBasePortInfo is a separate list.
+        /// The ports that Start was given; SwapPort replaces it with a rotated copy.
         /// </summary>
         private List<int> servicePorts = new List<int>();
 
@@ -128,20 +127,20 @@ namespace Torritix.SupportAssist.Client.WebServiceLayer
             {
                 _httpListener = new HttpListener();
             }
-            // Prefixes accumulate, so a restart adds a new URL without removing the old one.
             _httpListener.Prefixes.Add(url);
         }
 
         private void RestartHttpListener()
         {
             Logger.Info("Http listener service facade restarted");
+            _httpListener = null;
             // SwapPort moves the port that failed to the end of the stored list, so FindOpenPort
             // tries the others first.
             int newPort = ServiceUtility.FindOpenPort(SwapPort());
             SetPortToListener(newPort);
-            // Start looks up a port again, this time over the one-entry list given here, adds its
-            // prefix and enters the accept loop.
-            Start(new List<int>() { 1234 });
+            // Start looks up a port again over the rotated list, adds its prefix to the new
+            // listener and enters the accept loop.
+            Start(servicePorts);
         }
 
         private List<int> SwapPort()
@@ -172,6 +171,7 @@ namespace Torritix.SupportAssist.Client.WebServiceLayer
             try
             {
                 Logger.Info("BEGIN : Starting HttpListener");
+                this.servicePorts = servicePorts;
                 // Picks the port and registers its prefix; a prefix already held elsewhere makes
                 // the Start call below throw HttpListenerException.
                 SetBasePortInfo(servicePorts);
