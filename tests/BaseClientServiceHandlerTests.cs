@@ -22,7 +22,7 @@ namespace Torritix.SupportAssist.Client.WebServiceLayer.Tests
         public const string SessionId = "test-session";
         private readonly HttpListener listener = new HttpListener();
 
-        public HttpClient Client { get; } = new HttpClient();
+        public HttpClient Client { get; } = new HttpClient { Timeout = TimeSpan.FromSeconds(10) };
         public string BaseUrl { get; }
 
         public ListenerFixture()
@@ -35,7 +35,7 @@ namespace Torritix.SupportAssist.Client.WebServiceLayer.Tests
             probe.Stop();
             listener.Prefixes.Add(BaseUrl);
             listener.Start();
-            var handler = new TestHandler(new TrustedDomain("https://torritix.com"));
+            var handler = new TestHandler(new TrustedDomain("torritix.com"));
             Task.Run(() =>
             {
                 while (listener.IsListening)
@@ -63,20 +63,20 @@ namespace Torritix.SupportAssist.Client.WebServiceLayer.Tests
     }
 
     /// <summary>
-    /// Trusts one domain, given as scheme://host.
+    /// Trusts one host over any scheme, so that the handler's own scheme rule decides.
     /// </summary>
     public class TrustedDomain : ICertificateUtility
     {
-        private readonly string trusted;
+        private readonly string trustedHost;
 
-        public TrustedDomain(string trusted)
+        public TrustedDomain(string trustedHost)
         {
-            this.trusted = trusted;
+            this.trustedHost = trustedHost;
         }
 
         public bool ValidateDomain(string domain)
         {
-            return domain == trusted;
+            return new Uri(domain).Host == trustedHost;
         }
 
         public bool IsExecutableFileTrusted(string filePath)
