@@ -198,8 +198,8 @@ namespace Torritix.SupportAssist.Client.WebServiceLayer
             catch (HttpListenerException e)
             {
                 // Only an already-registered prefix leads to a retry. On the first such failure
-                // retry becomes 1 and RestartHttpListener runs; on the fourth failure the service
-                // is stopped instead.
+                // retry becomes 1 and RestartHttpListener runs; on the fourth failure, or on any
+                // other error code, the service is stopped instead.
                 if (e.ErrorCode == ERROR_ALREADY_EXISTS)
                 {
                     retry++;
@@ -213,6 +213,11 @@ namespace Torritix.SupportAssist.Client.WebServiceLayer
                         Logger.Error("An exception occurred while Starting HttpListener : " + e.Message);
                     }
 
+                }
+                else
+                {
+                    Stop();
+                    Logger.Error("An exception occurred while Starting HttpListener : " + e.Message);
                 }
             }
             catch (Exception ex)
@@ -307,8 +312,12 @@ namespace Torritix.SupportAssist.Client.WebServiceLayer
                 if (_httpListener != null)
                 {
                     // Stop ends the accept loop in Start, and Close then releases the listener's
-                    // resources.
-                    _httpListener.Stop();
+                    // resources. A listener whose Start failed has closed itself, and Stop would
+                    // throw ObjectDisposedException on it.
+                    if (_httpListener.IsListening)
+                    {
+                        _httpListener.Stop();
+                    }
                     _httpListener.Close();
                 }
             }
