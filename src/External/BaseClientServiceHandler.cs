@@ -288,7 +288,7 @@ namespace Torritix.SupportAssist.Client.WebServiceLayer.External
                 headerKeys.AddRange(context.Request.Headers.AllKeys);
                 if (headerKeys.Contains(AppConstants.ORIGIN))
                 {
-                    urlRef = new Uri(context.Request.Headers.Get(AppConstants.ORIGIN));
+                    Uri.TryCreate(context.Request.Headers.Get(AppConstants.ORIGIN), UriKind.Absolute, out urlRef);
                 }
             }
             else
