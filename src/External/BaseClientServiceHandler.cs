@@ -370,7 +370,7 @@ namespace Torritix.SupportAssist.Client.WebServiceLayer.External
             {
                 using (var results = searcher.Get())
                 {
-                    var mo = results.Cast<ManagementObject>().FirstOrDefault(); ;
+                    var mo = results.Cast<ManagementObject>().FirstOrDefault();
                     if (mo != null)
                     {
                         return (string)mo["ExecutablePath"];

@@ -184,12 +184,11 @@ namespace Torritix.SupportAssist.Client.WebServiceLayer.External
                 uint numEntries = (uint)dwNumEntriesField.GetValue(table);
                 tableRows = new IPR[numEntries];
 
-                IntPtr rowPtr = (IntPtr)((long)tcpTableRecordsPtr + 4);
+                IntPtr rowPtr = tcpTableRecordsPtr + 4;
                 for (int i = 0; i < numEntries; i++)
                 {
-                    IPR tcpRow = (IPR)Marshal.PtrToStructure(rowPtr, typeof(IPR));
-                    tableRows[i] = tcpRow;
-                    rowPtr = (IntPtr)((long)rowPtr + rowStructSize);   // next entry
+                    tableRows[i] = (IPR)Marshal.PtrToStructure(rowPtr, typeof(IPR));
+                    rowPtr = rowPtr + rowStructSize;   // next entry
                 }
             }
             finally
