@@ -154,15 +154,15 @@ namespace Torritix.SupportAssist.Client.WebServiceLayer.External
             if (parameters.HasKeys())
             {
                 //cannot use parameters.AllKeys as it was throwing null reference exception when even one of the request parameters is null (ex. callback=null)
-                foreach (var key in parameters.Keys)
+                foreach (string key in parameters.Keys)
                 {
-                    if (key != null && (string)key != "signature" &&
-                          !key.ToString().EqualsIgnoreCase("signaturem") &&
-                          (string)key != "expires" && (string)key != "callback" &&
-                          (string)key != "_" && (string)key != "buster" &&
-                          (string)key != "signalrcallback" && (string)key != "s_id")
+                    if (key != null && key != "signature" &&
+                          !key.EqualsIgnoreCase("signaturem") &&
+                          key != "expires" && key != "callback" &&
+                          key != "_" && key != "buster" &&
+                          key != "signalrcallback" && key != "s_id")
                     {
-                        args.Add((string)key, parameters[(string)key]);
+                        args.Add(key, parameters[key]);
                     }
                 }
             }
